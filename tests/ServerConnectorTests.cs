@@ -1,4 +1,5 @@
 using System;
+using System.Runtime.CompilerServices;
 using Ixvera.IFace.Dmmi;
 using Ixvera.Proglibs.Ipc2;
 using Xunit;
@@ -148,6 +149,28 @@ namespace Ixvera.IFace.Dmmiwaitinfo.Tests
             ((IProxy)server).ReleaseReferences();
             Exception e = Assert.ThrowsAny<Exception>(() => server.Get());
             Assert.Contains("connection was lost", e.Message);
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private static int ConnectAndDropTheProxy(IInterfaceBrokers brokers)
+        {
+            return ((IProxy)ServerConnector.ConnectUsingBrokers(brokers)).StubId;
+        }
+
+        [Fact]
+        public void FinalizerReleasesAForgottenReference()
+        {
+            ServerConnector.RegisterServer(new Server());
+            TestBrokers brokers = new TestBrokers("18.0.0");
+            int stubId = ConnectAndDropTheProxy(brokers);
+            GC.Collect();
+            GC.WaitForPendingFinalizers();
+            ConnectionHandler ch = ((TestBroker)brokers.Dmmiwaitinfo).Connection;
+            ByteStream request = ch.Allocate(9);
+            IntMarshaller.Encode(request.Writer, stubId, ch);
+            ByteMarshaller.Encode(request.Writer, 0, ch);
+            IntMarshaller.Encode(request.Writer, (int)FunctionID.SERVER_GET, ch);
+            Assert.Null(ch.Send(request, true));
         }
 
         [Fact]
