@@ -151,6 +151,18 @@ namespace Ixvera.IFace.Dmmiwaitinfo.Tests
             Assert.Contains("connection was lost", e.Message);
         }
 
+        /// <summary>
+        /// A SERVER_GET request for the stub, as ServerProxy.Get builds it, written by hand.
+        /// </summary>
+        private static ByteStream GetRequest(ConnectionHandler ch, int stubId)
+        {
+            ByteStream request = ch.Allocate(9);
+            IntMarshaller.Encode(request.Writer, stubId, ch);
+            ByteMarshaller.Encode(request.Writer, 0, ch);
+            IntMarshaller.Encode(request.Writer, (int)FunctionID.SERVER_GET, ch);
+            return request;
+        }
+
         [MethodImpl(MethodImplOptions.NoInlining)]
         private static int ConnectAndDropTheProxy(IInterfaceBrokers brokers)
         {
@@ -166,11 +178,7 @@ namespace Ixvera.IFace.Dmmiwaitinfo.Tests
             GC.Collect();
             GC.WaitForPendingFinalizers();
             ConnectionHandler ch = ((TestBroker)brokers.Dmmiwaitinfo).Connection;
-            ByteStream request = ch.Allocate(9);
-            IntMarshaller.Encode(request.Writer, stubId, ch);
-            ByteMarshaller.Encode(request.Writer, 0, ch);
-            IntMarshaller.Encode(request.Writer, (int)FunctionID.SERVER_GET, ch);
-            Assert.Null(ch.Send(request, true));
+            Assert.Null(ch.Send(GetRequest(ch, stubId), true));
         }
 
         [Fact]
@@ -200,10 +208,7 @@ namespace Ixvera.IFace.Dmmiwaitinfo.Tests
             TestBrokers brokers = new TestBrokers("18.0.0");
             IServer server = ServerConnector.ConnectUsingBrokers(brokers);
             ConnectionHandler ch = ((TestBroker)brokers.Dmmiwaitinfo).Connection;
-            ByteStream request = ch.Allocate(13);
-            IntMarshaller.Encode(request.Writer, ((IProxy)server).StubId, ch);
-            ByteMarshaller.Encode(request.Writer, 0, ch);
-            IntMarshaller.Encode(request.Writer, (int)FunctionID.SERVER_GET, ch);
+            ByteStream request = GetRequest(ch, ((IProxy)server).StubId);
             ServerMarshaller.Encode(request.Writer, server, ch, brokers);
             Assert.True(ch.Send(request, true).Reader.ReadBoolean());
             Assert.Equal(0, instance.Calls);
