@@ -44,8 +44,7 @@ namespace Ixvera.IFace.Dmmiwaitinfo
             // id.
             byte moduleId = ByteMarshaller.Decode(data.Reader, ch);
             int functionId = IntMarshaller.Decode(data.Reader, ch);
-            FunctionID functionType = (FunctionID)functionId;
-            switch (functionType)
+            switch ((FunctionID)functionId)
             {
                 case FunctionID.SERVER__CONNECT:
                     {
