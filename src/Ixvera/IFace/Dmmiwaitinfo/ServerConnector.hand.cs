@@ -76,7 +76,7 @@ namespace Ixvera.IFace.Dmmiwaitinfo
             ByteStream result = connection.Send(toSend, true);
             // The reference must be decoded before the version string because the server writes
             // them in that order.
-            IServer v_result = ServerMarshaller.Decode(result.Reader, connection, brokers);
+            IServer server = ServerMarshaller.Decode(result.Reader, connection, brokers);
 
             String version = StringMarshaller.Decode(result.Reader, connection);
             connection.Free(result);
@@ -85,7 +85,7 @@ namespace Ixvera.IFace.Dmmiwaitinfo
             // the connection is already open.
             Dus.Assert(version == CLIENT_VERSION, "Server version differs from client version (" + version + " != " + CLIENT_VERSION + ")");
 
-            return v_result;
+            return server;
         }
 
         public static void Disconnect(IServer connectorProxy)

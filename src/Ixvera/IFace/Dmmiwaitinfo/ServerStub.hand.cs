@@ -78,12 +78,12 @@ namespace Ixvera.IFace.Dmmiwaitinfo
                         // call runs.
                         ch.Free(data);
 
-                        Ixvera.IFace.Dmmi.IWaitInfoServer result1 = this.Instance.Get();
+                        Ixvera.IFace.Dmmi.IWaitInfoServer waitInfoServer = this.Instance.Get();
 
                         int bufferSize = 0;
-                        bufferSize += Ixvera.IFace.Dmmi.WaitInfoServerMarshaller.SizeOf(result1);
+                        bufferSize += Ixvera.IFace.Dmmi.WaitInfoServerMarshaller.SizeOf(waitInfoServer);
                         result = ch.Allocate(bufferSize);
-                        Ixvera.IFace.Dmmi.WaitInfoServerMarshaller.Encode(result.Writer, result1, ch, mBrokers);
+                        Ixvera.IFace.Dmmi.WaitInfoServerMarshaller.Encode(result.Writer, waitInfoServer, ch, mBrokers);
                     }
                     break;
                 default:
